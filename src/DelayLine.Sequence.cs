@@ -6,19 +6,7 @@ using System.Web.Script.Serialization;
 
 namespace Telnolio.DelayLine.Desktop
 {
-    public sealed class SequenceStep
-    {
-        public int Mask { get; set; }
-        public int HoldMs { get; set; }
-    }
-
-    public sealed class SequenceDocument
-    {
-        public int Version { get; set; }
-        public List<SequenceStep> Steps { get; set; }
-    }
-
-    public static class SequenceFile
+    public static partial class SequenceFile
     {
         public static string Describe(int mask)
         {
@@ -28,39 +16,6 @@ namespace Telnolio.DelayLine.Desktop
             // Bit n maps to 1 << (n - 1); for example, mask 5 gives "Bits 1, 3".
             return "Bits " + string.Join(", ", Enumerable.Range(1, 19)
                 .Where(n => (mask & (1 << (n - 1))) != 0));
-        }
-
-        public static List<SequenceStep> Read(string path)
-        {
-            FileInfo info = new FileInfo(path);
-            // The size is checked before reading, so an oversized file is never loaded; the limit
-            // is 1,048,576 bytes.
-            if (info.Length > 1024 * 1024)
-                throw new InvalidDataException("Sequence file is too large (maximum 1 MB).");
-
-            string json = File.ReadAllText(path);
-            SequenceDocument document = new JavaScriptSerializer()
-                .Deserialize<SequenceDocument>(json);
-
-            // Only version 1 is accepted, and a missing Steps list is rejected rather than treated
-            // as empty.
-            if (document == null || document.Version != 1 || document.Steps == null)
-                throw new InvalidDataException("Unsupported sequence file.");
-
-            Validate(document.Steps);
-            return document.Steps;
-        }
-
-        public static void Write(string path, List<SequenceStep> steps)
-        {
-            // Validation runs first, so an invalid sequence never reaches the file.
-            Validate(steps);
-            string json = new JavaScriptSerializer().Serialize(new SequenceDocument
-            {
-                Version = 1,
-                Steps = steps
-            });
-            File.WriteAllText(path, json + Environment.NewLine);
         }
 
         public static void Validate(List<SequenceStep> steps)

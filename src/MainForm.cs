@@ -176,6 +176,8 @@ namespace Telnolio.DelayLine.Desktop
                 },
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
+                    // Mono does not fill a replaced style's font from the grid, so it is set here.
+                    Font = new Font("Segoe UI", 9F),
                     BackColor = Color.White,
                     ForeColor = Ink,
                     SelectionBackColor = PaleBlue,

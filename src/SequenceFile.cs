@@ -10,7 +10,7 @@ namespace Telnolio.DelayLine.Desktop
     /// <summary>
     /// Saves and loads small portable packages of time-sequence steps.
     /// </summary>
-    public static class SequenceFile
+    public static partial class SequenceFile
     {
         /// <summary>
         /// Private shapes that fix the JSON layout:
@@ -111,23 +111,6 @@ namespace Telnolio.DelayLine.Desktop
                 try { File.Delete(temporary); } catch { }
                 throw;
             }
-        }
-
-        /// <summary>
-        /// Reports how many of the 19 delay bits a state selects.
-        /// </summary>
-        /// <param name="mask">Delay-enable bitmask.</param>
-        public static string Describe(int mask) { DelayLineProtocol.ValidateMask(mask); return mask == 0 ? "Bypass" : CountBits(mask) + " delay elements"; }
-
-        /// <summary>
-        /// Each pass clears the lowest set bit, so the loop runs once per set bit. For example,
-        /// 0b1011 takes 3 passes.
-        /// </summary>
-        static int CountBits(int mask)
-        {
-            int count = 0;
-            for (; mask != 0; mask &= mask - 1) count++;
-            return count;
         }
     }
 }
