@@ -790,9 +790,10 @@ namespace Telnolio.DelayLine.Desktop
         void StopSequence()
         {
             if (loopCancellation == null) return;
-            loopCancellation.Cancel();
-            // Cancellation cuts a hold short but never a serial command already in progress.
+            // Set first: a cancelled hold can finish the run inside Cancel and set its own status.
             sequenceStatus.Text = "Stopping after the current command...";
+            // Cancellation cuts a hold short but never a serial command already in progress.
+            loopCancellation.Cancel();
             RefreshControls();
         }
 
