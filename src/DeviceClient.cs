@@ -15,7 +15,6 @@ namespace Telnolio.DelayLine.Desktop
 
         public DeviceClient(ITransport transport)
         {
-            if (transport == null) throw new ArgumentNullException(nameof(transport));
             this.transport = transport;
         }
 

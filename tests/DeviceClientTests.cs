@@ -8,8 +8,7 @@ namespace Telnolio.DelayLine.Desktop.Tests
     public class DeviceClientTests
     {
         /// <summary>
-        /// Answers each written command with the next queued reply line; a silent port times out
-        /// the way SerialPort does.
+        /// Answers each written command with the next queued reply line.
         /// </summary>
         sealed class ScriptedTransport : ITransport
         {
