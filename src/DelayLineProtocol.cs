@@ -67,7 +67,7 @@ namespace Telnolio.DelayLine.Desktop
             var fields = DelayLineProtocol.ParseDelayFrame(raw);
             if (ttlMode != fields.Item1 || mask != fields.Item2)
                 throw new ArgumentException("Snapshot fields do not match the raw device frame.");
-            Identity = string.Equals(raw, "$DELAY,TELNOLIO", StringComparison.Ordinal) ? "OK" : "Unknown";
+            Identity = string.Equals(raw, "$DELAY,OK", StringComparison.Ordinal) ? "OK" : "Unknown";
             TtlMode = fields.Item1;
             Mask = fields.Item2;
             Raw = raw;

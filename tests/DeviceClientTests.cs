@@ -48,6 +48,15 @@ namespace Telnolio.DelayLine.Desktop.Tests
         }
 
         [Fact]
+        public void ABareOkFrameReadsAsAnIdentifiedBoardWithEveryBitBypassed()
+        {
+            var state = new DeviceClient(new ScriptedTransport("$DELAY,OK")).ReadState();
+            Assert.Equal("OK", state.Identity);
+            Assert.Equal(0, state.Mask);
+            Assert.False(state.TtlMode);
+        }
+
+        [Fact]
         public void SetMaskSendsTheMaskAndReturnsTheReadback()
         {
             var transport = new ScriptedTransport("$DELAY,STATE,0,EXT");
