@@ -506,16 +506,10 @@ namespace Telnolio.DelayLine.Desktop
             // The grid stays selectable while busy, but locks during a run because the run loop
             // moves the current row.
             sequenceGrid.Enabled = !running && !closing;
-            NumericUpDown time = holdMs;
-            CheckBox repeatSequence = repeat;
-            add.Enabled = open.Enabled = time.Enabled = repeatSequence.Enabled = idle;
+            add.Enabled = open.Enabled = holdMs.Enabled = repeat.Enabled = idle;
             save.Enabled = idle && steps.Count > 0;
             int selected = SelectedStep();
-            Button updateStep = replace;
-            Button applyStep = load;
-            Button removeStep = remove;
-            bool selectedStep = idle && selected >= 0;
-            removeStep.Enabled = applyStep.Enabled = updateStep.Enabled = selectedStep;
+            remove.Enabled = load.Enabled = replace.Enabled = idle && selected >= 0;
             up.Enabled = idle && selected > 0;
             down.Enabled = idle && selected >= 0 && selected < steps.Count - 1;
             run.Enabled = connected && steps.Count > 0;
