@@ -466,10 +466,10 @@ namespace Telnolio.DelayLine.Desktop
         {
             // Every snapshot is stored, but the display is touched only when the mask or TTL mode
             // differs from the previous one.
-            bool ttlChanged = snapshot == null || snapshot.Mask != state.Mask || snapshot.TtlMode != state.TtlMode;
+            bool stateChanged = snapshot == null || snapshot.Mask != state.Mask || snapshot.TtlMode != state.TtlMode;
             bool modeChanged = snapshot == null || snapshot.TtlMode != state.TtlMode;
             snapshot = state;
-            if (!ttlChanged) return;
+            if (!stateChanged) return;
             SetSelection(state.Mask);
             deviceStatus.Text = state.TtlMode
                 ? "External TTL mode — computer control is disabled."
